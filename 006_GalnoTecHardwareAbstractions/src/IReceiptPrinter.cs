@@ -1,0 +1,16 @@
+namespace GalnoTec.Hardware.Abstractions;
+
+/// <summary>
+/// Thermal receipt/kitchen printer.
+/// </summary>
+public interface IReceiptPrinter
+{
+    /// <summary>
+    /// Returns a result rather than throwing so callers can tell how the job ended.
+    /// </summary>
+    Task<PrintResult> PrintAsync(PrintJob job, CancellationToken cancellationToken);
+
+    Task OpenDrawerAsync(CancellationToken cancellationToken);
+
+    Task<DeviceHealth> GetHealthAsync(CancellationToken cancellationToken);
+}
