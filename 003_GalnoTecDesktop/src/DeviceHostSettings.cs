@@ -59,3 +59,13 @@ public sealed record ReceiptPrinterConnectionSettings(
     int Copies = 1,
     bool AutoCut = true,
     bool OpenDrawer = false);
+
+public sealed record TerminalConnectionSettings(
+    string Driver,
+    string? BaseUrl,
+    string? ApiToken,
+    int TimeoutSeconds = 90);
+
+public sealed record ScannerConnectionSettings(string Driver);
+
+public sealed record CashDrawerConnectionSettings(string Driver);

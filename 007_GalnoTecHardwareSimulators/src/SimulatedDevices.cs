@@ -58,11 +58,11 @@ public sealed class SimulatedReceiptPrinter : IReceiptPrinter
 
     public Task<PrintResult> PrintAsync(PrintJob job, CancellationToken cancellationToken)
     {
-        // A disconnected printer reports a retryable failure and records no job, so Jobs holds
+        // A disconnected printer reports a failure and records no job, so Jobs holds
         // only successful prints.
-        if (!Connected) return Task.FromResult(new PrintResult(OperationOutcome.FailedRetryable, null, "Printer disconnected"));
+        if (!Connected) return Task.FromResult(new PrintResult(OperationOutcome.Failed, null, "Printer disconnected"));
         Jobs.Add(job);
-        return Task.FromResult(new PrintResult(OperationOutcome.Success, job.Id, "Simulated"));
+        return Task.FromResult(new PrintResult(OperationOutcome.Succeeded, job.Id, "Simulated"));
     }
 
     public Task OpenDrawerAsync(CancellationToken cancellationToken) => Task.CompletedTask;
@@ -70,7 +70,7 @@ public sealed class SimulatedReceiptPrinter : IReceiptPrinter
 
 public sealed class SimulatedPaymentTerminal : IPaymentTerminal
 {
-    public OperationOutcome NextOutcome { get; set; } = OperationOutcome.Success;
+    public OperationOutcome NextOutcome { get; set; } = OperationOutcome.Succeeded;
     /// <summary>
     /// All three calls return whatever NextOutcome holds at the moment, so a test sets it before
     /// the call; the external id is always the operation id prefixed with "SIM-".
@@ -83,19 +83,19 @@ public sealed class SimulatedPaymentTerminal : IPaymentTerminal
 
 public sealed class SimulatedFiscalProvider : IFiscalProvider
 {
-    public OperationOutcome NextOutcome { get; set; } = OperationOutcome.Success;
+    public OperationOutcome NextOutcome { get; set; } = OperationOutcome.Succeeded;
     public Task<FiscalDispatch> SubmitSaleAsync(string operationId, string payloadJson, CancellationToken cancellationToken) => Task.FromResult(Result(operationId));
     public Task<FiscalDispatch> SubmitReturnAsync(string operationId, string payloadJson, CancellationToken cancellationToken) => Task.FromResult(Result(operationId));
     public Task<FiscalDispatch> GetStatusAsync(string operationId, CancellationToken cancellationToken) => Task.FromResult(Result(operationId));
-    private FiscalDispatch Result(string operationId) => new(NextOutcome, operationId, "SIM-FISCAL-" + operationId, "SIM-SIGN", Status: NextOutcome.ToString());
+    private FiscalDispatch Result(string operationId) => new(NextOutcome, operationId, "SIM-FISCAL-" + operationId, "SIM-SIGN", ReceiptUrl: string.Empty, Message: NextOutcome.ToString());
 }
 
 public sealed class SimulatedNktCatalog : INktCatalog
 {
     private readonly List<NktProduct> _products =
     [
-        new("KZTIN-000001", "Мука пшеничная", "Бидай ұны"),
-        new("KZTIN-000002", "Масло сливочное", "Сары май")
+        new("KZTIN-000001", "Мука пшеничная", "Бидай ұны", MarkingRequired: false),
+        new("KZTIN-000002", "Масло сливочное", "Сары май", MarkingRequired: false)
     ];
 
     public Task<NktProduct?> FindByCodeAsync(string code, CancellationToken cancellationToken)

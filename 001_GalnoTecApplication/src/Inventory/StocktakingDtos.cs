@@ -1,6 +1,3 @@
-using GalnoTec.Application.Inventory.Dtos;
-using GalnoTec.Domain.Products;
-
 namespace GalnoTec.Application.Inventory;
 
 public sealed record RevisionLineDraft(

@@ -34,7 +34,7 @@ public static class SalesDocumentServerContract
             throw new ArgumentOutOfRangeException(nameof(table), table, "Unsupported sales-document sync table.");
         }
 
-        // Action text is matched case-insensitively, so "insert" and "Insert" both work. Numeric
+        // Action text is matched case-insensitively, so "create" and "Create" both work. Numeric
         // strings also parse as enum values.
         if (!Enum.TryParse<SyncOperationKind>(action, ignoreCase: true, out var operation))
         {
@@ -63,9 +63,9 @@ public static class SalesDocumentServerContract
         {
             case "salesDocuments":
                 RequireString(data, "organizationId");
-                // The document type is required only on insert, so updates may leave it out;
+                // The document type is required only on create, so updates may leave it out;
                 // status is always required.
-                if (operation == SyncOperationKind.Insert)
+                if (operation == SyncOperationKind.Create)
                 {
                     RequireString(data, "documentType");
                 }
