@@ -83,19 +83,19 @@ LIMIT 1;
         var seller = PartyFromSnapshot(organizationSnapshot)
             ?? new ExpenseInvoiceZ2Party(sellerName, TaxIdOrNull(organizationId), null);
         return new ExpenseInvoiceZ2Document(
-            DocumentId: documentId,
+            SourceDocumentId: documentId,
             Number: number,
-            Date: date,
-            Seller: seller,
-            SenderCompany: seller,
+            DocumentDate: date,
+            Organization: seller,
+            Sender: seller,
             Recipient: recipient,
-            WarehouseTitle: string.IsNullOrWhiteSpace(warehouseName) ? warehouseId ?? string.Empty : warehouseName,
-            Contract: string.IsNullOrWhiteSpace(contract) ? "Реализация запасов" : contract,
-            ApprovedName: responsibleName,
-            DeliveredBy: null, DeliveryPowerOfAttorneyNumber: null, DeliveryPowerOfAttorneyDate: null,
-            TransportOrganization: null, ReceivedAt: null, null,
-            TransportName: string.Empty, TransportResponsible: responsibleName,
-            QualityCondition: string.Empty, Commission: responsibleName, string.Empty,
+            Warehouse: string.IsNullOrWhiteSpace(warehouseName) ? warehouseId ?? string.Empty : warehouseName,
+            Basis: string.IsNullOrWhiteSpace(contract) ? "Реализация запасов" : contract,
+            SupplyResponsible: responsibleName,
+            TransportOrganization: null, WaybillNumber: null, WaybillDate: null,
+            AuthorizationNumber: null, AuthorizationDate: null, AuthorizationIssuer: null,
+            ReleaseAuthorizedPosition: string.Empty, ReleaseAuthorizedName: responsibleName,
+            ChiefAccountantName: string.Empty, ReleasedByName: responsibleName, ReceivedByName: string.Empty,
             Lines: lines);
     }
 

@@ -1,5 +1,3 @@
-using GalnoTec.Domain.Inventory;
-using GalnoTec.Domain.PointOfSale;
 using Microsoft.Data.Sqlite;
 using System.Globalization;
 

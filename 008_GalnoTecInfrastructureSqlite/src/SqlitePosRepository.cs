@@ -1,16 +1,6 @@
 using Microsoft.Data.Sqlite;
 using System.Security.Cryptography;
 using System.Text.Json;
-using GalnoTec.Application.Abstractions;
-using GalnoTec.Application.Contracts.Pos;
-using GalnoTec.Contracts.Fiscal;
-using GalnoTec.Contracts.Transferring.Export;
-using GalnoTec.Contracts.Transferring.Import;
-using GalnoTec.Contracts.Common.Time;
-using GalnoTec.Domain.Importing;
-using GalnoTec.Domain.MasterDataAdministration;
-using GalnoTec.Domain.SalesFinance;
-using GalnoTec.Sync.Models;
 
 namespace GalnoTec.Infrastructure.Sqlite;
 

@@ -9,7 +9,7 @@ namespace GalnoTec.Sync;
 /// </summary>
 public sealed record OutboxOperation(
     Guid OperationId,
-    string? BusinessKey,
+    string BusinessKey,
     string AggregateKey,
     string Table,
     string Action,
@@ -32,7 +32,7 @@ public sealed record OutboxOperation(
         string entityId,
         string aggregateKey,
         string payloadJson,
-        string? businessKey,
+        string businessKey,
         IReadOnlyList<Guid>? dependencies)
     {
         var now = DateTimeOffset.UtcNow;
