@@ -52,3 +52,20 @@ internal sealed record TerminalSettings(
     string? BaseUrl,
     string? ApiToken,
     int TimeoutSeconds = 90);
+
+internal sealed record TareRequest(decimal Kilograms);
+
+/// <summary>
+/// A blank Id gets a new one, no printer name means the configured printer, and the content type
+/// defaults to ESC/POS.
+/// </summary>
+internal sealed record PrintRequest(string PayloadBase64, string? Id = null, string? PrinterName = null, string? ContentType = null);
+
+/// <summary>
+/// A blank currency means KZT.
+/// </summary>
+internal sealed record TerminalPurchaseRequest(decimal Amount, string OperationId, string? Currency = null, string PaymentMethod = "card");
+
+internal sealed record TerminalStatusRequest(string OperationId);
+
+internal sealed record TerminalRefundRequest(decimal Amount, string OperationId, string? OriginalExternalId = null, string? Currency = null);
