@@ -60,7 +60,7 @@ public static class ServerApp
     {
         app.MapPost("/api/auth/login", (LoginRequestV1 request) =>
             store.Login(request.Email, request.Password, request.DeviceId) is { } tokens
-                ? Results.Json(new LoginResponseV1(true, tokens.Access, tokens.Access, "Bearer", store.AccessTokenLifetimeSeconds, tokens.Refresh, store.RefreshTokenLifetimeSeconds, request.DeviceId))
+                ? Results.Json(new LoginResponseV1(tokens.Access, tokens.Access, tokens.Refresh))
                 : Results.Json(new { error = "invalid_credentials" }, statusCode: 401));
         app.MapPost("/api/auth/refresh", (RefreshTokenRequestV1 request) =>
             store.Refresh(request.RefreshToken, request.DeviceId) is { } tokens
