@@ -13,13 +13,15 @@ internal sealed class DeviceHostProcess : IAsyncDisposable
 {
     public const string DefaultPipeName = "GalnoTec.DeviceHost.v1";
     private readonly Process process;
-    private readonly NamedPipeClientStream pipe;
-    private readonly StreamReader reader;
-    private readonly StreamWriter writer;
+    private readonly string pipeName;
+    private NamedPipeClientStream pipe;
+    private StreamReader reader;
+    private StreamWriter writer;
 
-    private DeviceHostProcess(Process process, NamedPipeClientStream pipe, List<string> output)
+    private DeviceHostProcess(Process process, string pipeName, NamedPipeClientStream pipe, List<string> output)
     {
         this.process = process;
+        this.pipeName = pipeName;
         this.pipe = pipe;
         Output = output;
         reader = new StreamReader(pipe);
@@ -71,7 +73,32 @@ internal sealed class DeviceHostProcess : IAsyncDisposable
 
         var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         await pipe.ConnectAsync(timeout.Token);
-        return new DeviceHostProcess(process, pipe, output);
+        return new DeviceHostProcess(process, pipeName, pipe, output);
+    }
+
+    /// <summary>
+    /// Writes the lines, leaves without reading their answers, then connects anew until the host
+    /// answers a ping (a connection made while the host closes the old one may be reset).
+    /// </summary>
+    public async Task<JsonElement> LeaveAndReconnectAsync(string lines)
+    {
+        await writer.WriteAsync(lines);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        while (true)
+        {
+            await pipe.DisposeAsync();
+            pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            await pipe.ConnectAsync(timeout.Token);
+            (reader, writer) = (new StreamReader(pipe), new StreamWriter(pipe) { AutoFlush = true });
+            try
+            {
+                return await SendAsync("ping");
+            }
+            catch (IOException)
+            {
+                await Task.Delay(100, timeout.Token);
+            }
+        }
     }
 
     public async Task<JsonElement> SendLineAsync(string line)

@@ -32,6 +32,8 @@ public class DeviceHostTests
         Assert.Equal("unknown_operation", Text(await host.SendAsync("scale.weigh"), "status"));
         Assert.Equal("JsonException", Text(await host.SendLineAsync("ping"), "status"));
         Assert.Equal("pong", Text(await host.SendAsync("ping"), "status"));
+        // A client that leaves before reading its answers ends only its own connection.
+        Assert.Equal("pong", Text(await host.LeaveAndReconnectAsync(string.Concat(Enumerable.Repeat("{\"operation\":\"ping\"}\n", 2000))), "status"));
     }
 
     [Fact]
