@@ -283,7 +283,12 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        foreach (var change in changes.OrderBy(ChangeProjectionPriority))
+        // Only the last change of each entity in the batch is applied, so a delete followed by a
+        // re-create or update keeps the entity although the sort below moves deletes last.
+        foreach (var change in changes
+            .GroupBy(change => (change.Table, (object?)GetString(change.Data, "id") ?? change))
+            .Select(group => group.Last())
+            .OrderBy(ChangeProjectionPriority))
         {
             // A change counts as a delete if either the flag is set or the action says "delete" in
             // any case.

@@ -63,6 +63,15 @@ public class SyncStorageTests
         Assert.Equal(0L, await factory.ScalarAsync("SELECT COUNT(*) FROM sales_document;"));
         Assert.Equal(0L, await factory.ScalarAsync("SELECT COUNT(*) FROM sales_document_line;"));
         Assert.Equal(1L, await factory.ScalarAsync("SELECT deleted FROM sync_entity_cache WHERE entity_id = 'sd-1';"));
+
+        // A delete and a later re-create of the same document in one batch leave it alive.
+        await sink.ApplyChangesAsync(
+        [
+            new SyncChangeV1("salesDocuments", "delete", Json(new { id = "sd-1" }), Deleted: true),
+            new SyncChangeV1("salesDocuments", "create", SalePage()["salesDocuments"][0])
+        ]);
+        Assert.Equal(1L, await factory.ScalarAsync("SELECT COUNT(*) FROM sales_document;"));
+        Assert.Equal(0L, await factory.ScalarAsync("SELECT deleted FROM sync_entity_cache WHERE entity_id = 'sd-1';"));
     }
 
     [Fact]
