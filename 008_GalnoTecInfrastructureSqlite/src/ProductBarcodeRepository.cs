@@ -96,6 +96,16 @@ ORDER BY product_id,is_primary DESC,barcode;
             await EnqueueAsync(connection, transaction, organizationId, removed with { IsActive = false },
                 "delete", cancellationToken).ConfigureAwait(false);
         }
+        // The unique indexes cover active rows only and are checked row by row, so the product's
+        // rows are set inactive first and each upsert restores its own state: a primary moved to
+        // an earlier row or barcodes swapped between rows never collide halfway.
+        await using (var release = connection.CreateCommand())
+        {
+            release.Transaction = transaction;
+            release.CommandText = "UPDATE product_barcode SET is_active=0 WHERE product_id=$product;";
+            release.Parameters.AddWithValue("$product", productId.ToString("D"));
+            await release.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        }
         foreach (var value in normalized)
         {
             await UpsertAsync(connection, transaction, value, cancellationToken).ConfigureAwait(false);

@@ -44,6 +44,13 @@ public class ProductBarcodeTests
         Assert.Equal([primary.Id], (await repository.ListActiveAsync()).Select(value => value.Id));
         var outbox = await OutboxAsync(factory);
         Assert.Equal([("delete", box.Id.ToString("D")), ("update", primary.Id.ToString("D"))], outbox.Skip(2));
+
+        // The primary moves to a row listed first, and two rows swap their barcodes.
+        var second = Barcode("222");
+        await repository.ReplaceLocalAsync(ProductId, "org-1", [primary, second]);
+        await repository.ReplaceLocalAsync(ProductId, "org-1", [second with { Barcode = "4601AB", IsPrimary = true }, primary with { Barcode = "222", IsPrimary = false }]);
+        Assert.Equal([(second.Id, "4601AB", true), (primary.Id, "222", false)],
+            (await repository.ListForProductAsync(ProductId)).Select(value => (value.Id, value.Barcode, value.IsPrimary)));
     }
 
     [Fact]
