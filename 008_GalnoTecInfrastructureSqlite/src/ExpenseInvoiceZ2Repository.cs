@@ -200,7 +200,7 @@ ORDER BY l.line_number;
     /// Values are read as text with the invariant culture so numbers stored as strings or as reals
     /// both parse; a null value becomes "0".
     /// </summary>
-    private static decimal Decimal(object value) => decimal.Parse(Convert.ToString(value, CultureInfo.InvariantCulture) ?? "0",
+    private static decimal Decimal(object value) => decimal.Parse(value is DBNull ? "0" : Convert.ToString(value, CultureInfo.InvariantCulture) ?? "0",
         NumberStyles.Number, CultureInfo.InvariantCulture);
     private static string? TaxIdOrNull(string value)
     {
