@@ -15,6 +15,9 @@ public class ApplicationTests
         }
 
         Assert.Equal("F9", PosCommandRegistry.Get(PosCommandId.Payment).Gesture);
+        // The help map names what F10-F12 run.
+        Assert.Equal(["Кассовые операции", "Смена", "Повтор чека"],
+            new[] { PosCommandId.CashOperations, PosCommandId.ShiftActions, PosCommandId.ReprintLastReceipt }.Select(id => PosCommandRegistry.Get(id).Caption));
     }
 
     [Theory]

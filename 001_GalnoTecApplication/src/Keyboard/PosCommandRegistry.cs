@@ -17,9 +17,9 @@ public static class PosCommandRegistry
         new(PosCommandId.SuspendSale, "F7", "Отложить", "Сохранить текущий чек"),
         new(PosCommandId.SuspendedSales, "F8", "Отложенные", "Открыть отложенные чеки"),
         new(PosCommandId.Payment, "F9", "Наличные", "Выбрать оплату наличными"),
-        new(PosCommandId.CashOperations, "F10", "Банковская карта", "Выбрать оплату картой"),
-        new(PosCommandId.ShiftActions, "F11", "Мобильный платёж", "Выбрать мобильную оплату"),
-        new(PosCommandId.ReprintLastReceipt, "F12", "Смешанная оплата", "Выбрать смешанную оплату"),
+        new(PosCommandId.CashOperations, "F10", "Кассовые операции", "Внесение и изъятие наличных"),
+        new(PosCommandId.ShiftActions, "F11", "Смена", "Открыть или закрыть смену"),
+        new(PosCommandId.ReprintLastReceipt, "F12", "Повтор чека", "Повторно напечатать последний чек"),
         new(PosCommandId.RemoveLine, "Delete", "Удалить", "Удалить выбранную строку"),
         new(PosCommandId.Confirm, "Ctrl+Enter", "Подтвердить", "Подтвердить критическое действие"),
         new(PosCommandId.Cancel, "Escape", "Назад", "Закрыть окно без потери корзины")
