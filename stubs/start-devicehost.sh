@@ -8,11 +8,11 @@ work=${GALNOTEC_STUB_DIR:-/tmp/galnotec-stubs}
 export GALNOTEC_SPOOL_DIR=${GALNOTEC_SPOOL_DIR:-$work/spool}
 mkdir -p "$work" "$GALNOTEC_SPOOL_DIR/GalnoTec-Receipt"
 gcc -shared -fPIC -o "$work/libwinspool.drv.so" stubs/winspool/winspool.c
-for project in stubs/TcpScale stubs/PaymentTerminal 004_Unavailable; do
+for project in stubs/TcpScale stubs/PaymentTerminal src/GalnoTec.Hardware.Host; do
     dotnet build "$project" -v quiet -nologo
 done
 dotnet stubs/TcpScale/bin/Debug/net10.0/TcpScale.dll --port 5510 --load 1.250 &
 dotnet stubs/PaymentTerminal/bin/Debug/net10.0/PaymentTerminal.dll --urls http://127.0.0.1:5520 &
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 LD_LIBRARY_PATH="$work${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \
-    dotnet 004_Unavailable/bin/Debug/net10.0/GalnoTec.Hardware.Host.dll --settings stubs/devicehost.json
+    dotnet src/GalnoTec.Hardware.Host/bin/Debug/net10.0/GalnoTec.Hardware.Host.dll --settings stubs/devicehost.json
