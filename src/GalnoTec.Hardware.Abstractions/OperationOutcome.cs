@@ -1,20 +1,16 @@
 namespace GalnoTec.Hardware.Abstractions;
 
-/// <summary>
-/// PostingParts stays null and controlled retry stays disallowed unless the caller supplies them.
-/// </summary>
-public sealed record FiscalDispatch(
-    OperationOutcome Outcome,
-    string OperationId,
-    string ExternalId,
-    string FiscalSign,
-    string ReceiptUrl,
-    string Message,
-    IReadOnlyList<FiscalPostingPart>? PostingParts = null,
-    bool ControlledRetryAllowed = false);
+/// <summary>Operation outcomes at the adapter boundary.</summary>
+public enum OperationOutcome
+{
+    Succeeded,
 
-public sealed record NktProduct(
-    string Code,
-    string NameRu,
-    string NameKk,
-    bool MarkingRequired);
+    Declined,
+
+    Failed,
+
+    /// <summary>
+    /// Covers cases where the result could not be determined, as distinct from Failed.
+    /// </summary>
+    Unknown
+}
