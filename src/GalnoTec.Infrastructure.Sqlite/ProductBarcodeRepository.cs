@@ -1,9 +1,8 @@
 using System.Runtime.CompilerServices;
 using System.Globalization;
 using System.Text.Json;
-using BarcodeOutbox = GalnoTec.Sync.OutboxOperation;
+using GalnoTec.Sync;
 using Microsoft.Data.Sqlite;
-using SystemText = System.Text;
 
 namespace GalnoTec.Infrastructure.Sqlite;
 
@@ -65,7 +64,6 @@ ORDER BY product_id,is_primary DESC,barcode;
         var normalized = values.Select(value => value with
         {
             Barcode = Normalize(value.Barcode),
-            PackageQuantity = value.PackageQuantity,
         }).ToArray();
         // Validation runs before the connection opens, so a rejected list leaves the database and
         // the outbox untouched.
@@ -224,7 +222,7 @@ ON CONFLICT(id) DO UPDATE SET
             packageQuantity = value.PackageQuantity,
             clientUpdatedAt = DateTimeOffset.UtcNow,
         }, JsonOptions);
-        var operation = BarcodeOutbox.Create("productBarcodes", action, value.Id.ToString("D"),
+        var operation = OutboxOperation.Create("productBarcodes", action, value.Id.ToString("D"),
             $"product:{value.ProductId:D}", payload, $"productBarcode:{action}:{value.Id:D}:{Guid.NewGuid():N}", null);
         await AtomicOutboxWriter.EnqueueAsync(connection, transaction, operation, 45, cancellationToken).ConfigureAwait(false);
     }
