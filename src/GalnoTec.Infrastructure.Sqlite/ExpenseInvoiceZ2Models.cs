@@ -2,7 +2,7 @@ namespace GalnoTec.Infrastructure.Sqlite;
 
 public sealed record ExpenseInvoiceZ2Party(string Name, string TaxId, string? Address = null);
 
-// One Z=2 release line. AmountWithoutVat (net) is derived as AmountWithVat - VatAmount.
+// One Z-2 release line. AmountWithoutVat (net) is derived as AmountWithVat - VatAmount.
 public sealed record ExpenseInvoiceZ2Line(
     int Number,
     string ItemNumber,

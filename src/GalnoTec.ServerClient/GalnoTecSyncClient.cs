@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -30,13 +31,13 @@ public sealed class GalnoTecSyncClient : ISyncTransport
         _retryPolicy = retryPolicy ?? RetryPolicy.Default;
         // Uses the informational version with the "+" suffix cut, or "0.0.0" when the attribute is
         // absent.
-        _appVersion = typeof(GalnoTecSyncClient).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "0.0.0";
+        _appVersion = typeof(GalnoTecSyncClient).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "0.0.0";
         if (syncProtocolVersion is < 1 or > 2)
         {
             throw new ArgumentOutOfRangeException(nameof(syncProtocolVersion));
         }
 
-        _syncProtocolVersion = syncProtocolVersion.ToString(global::System.Globalization.CultureInfo.InvariantCulture);
+        _syncProtocolVersion = syncProtocolVersion.ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -50,7 +51,7 @@ public sealed class GalnoTecSyncClient : ISyncTransport
             ("include", include),
             ("cursor", cursor),
             ("deviceId", _deviceId),
-            ("limit", global::System.Math.Clamp(limit, 1, 500).ToString(global::System.Globalization.CultureInfo.InvariantCulture)));
+            ("limit", Math.Clamp(limit, 1, 500).ToString(CultureInfo.InvariantCulture)));
 
         return SendAsync<SyncBootstrapResponseV1>(HttpMethod.Get, path, null, cancellationToken);
     }
@@ -71,10 +72,10 @@ public sealed class GalnoTecSyncClient : ISyncTransport
     {
         var path = BuildQuery(
             "sync/pull",
-            ("since", since?.ToUniversalTime().ToString("O", global::System.Globalization.CultureInfo.InvariantCulture)),
+            ("since", since?.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture)),
             ("cursor", cursor),
             ("deviceId", deviceId),
-            ("limit", global::System.Math.Clamp(limit, 1, 500).ToString(global::System.Globalization.CultureInfo.InvariantCulture)));
+            ("limit", Math.Clamp(limit, 1, 500).ToString(CultureInfo.InvariantCulture)));
 
         return SendAsync<SyncPullResponseV1>(HttpMethod.Get, path, null, cancellationToken);
     }

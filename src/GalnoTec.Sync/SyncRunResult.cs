@@ -10,7 +10,7 @@ namespace GalnoTec.Sync
         int BootstrappedPages,
         int PushedOperations,
         int PulledChanges,
-        System.DateTimeOffset? SyncedAt,
+        DateTimeOffset? SyncedAt,
         bool RequiresRepair = false,
         IReadOnlyList<string> Warnings = null);
 }
