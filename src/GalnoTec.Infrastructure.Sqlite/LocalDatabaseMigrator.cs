@@ -1,6 +1,7 @@
 using System.Data.Common;
 using System.Globalization;
 using Microsoft.Data.Sqlite;
+using SQLitePCL;
 
 namespace GalnoTec.Infrastructure.Sqlite;
 
@@ -82,12 +83,12 @@ CREATE TABLE IF NOT EXISTS __schema_migrations (
             var version = Convert.ToInt32(value);
 
             // A file written by a newer client is refused before anything is changed. The
-            // transaction is then disposed without a commit. The bound 19 must move together with
-            // the last step below.
-            if (version > 19)
+            // transaction is then disposed without a commit. LocalDatabaseSchema.Version must move
+            // together with the last step below.
+            if (version > LocalDatabaseSchema.Version)
             {
                 throw new InvalidOperationException(
-                    $"Database schema {version} is newer than supported schema 19.");
+                    $"Database schema {version} is newer than supported schema {LocalDatabaseSchema.Version}.");
             }
 
             // Each step is guarded by the version read once above, so for an empty file all 19
@@ -1701,7 +1702,7 @@ CREATE INDEX IF NOT EXISTS ix_sync_cache_barcode
                                 .ConfigureAwait(false);
                         }
                         catch (SqliteException ex)
-                            when (ex.SqliteErrorCode == 1 &&
+                            when (ex.SqliteErrorCode == raw.SQLITE_ERROR &&
                                   (ex.Message.Contains(
                                        "no such table",
                                        StringComparison.OrdinalIgnoreCase) ||
@@ -1747,7 +1748,7 @@ VALUES (18, $appliedAt);
                             .ConfigureAwait(false);
                     }
                     catch (SqliteException exception)
-                        when (exception.SqliteErrorCode == 1 &&
+                        when (exception.SqliteErrorCode == raw.SQLITE_ERROR &&
                               (exception.Message.Contains(
                                    "no such table",
                                    StringComparison.OrdinalIgnoreCase) ||
