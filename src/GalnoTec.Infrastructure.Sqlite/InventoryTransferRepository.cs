@@ -53,9 +53,9 @@ public sealed class InventoryTransferRepository
         if (document.Lines.Any(line => line.Quantity <= 0))
             throw new InvalidOperationException("Количество перемещения должно быть больше нуля.");
         await using var connection = await factory.OpenAsync(cancellationToken).ConfigureAwait(false);
-        await using var transaction = await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         await using var command = connection.CreateCommand();
-        command.Transaction = (SqliteTransaction)transaction;
+        command.Transaction = transaction;
         command.CommandText = """
 INSERT INTO inventory_transfer(
     id, document_number, source_warehouse_id, target_warehouse_id, reason,
@@ -92,7 +92,7 @@ ON CONFLICT(id) DO UPDATE SET
         // and inserts share the header's transaction, so nothing is kept unless CommitAsync is
         // reached.
         await using var delete = connection.CreateCommand();
-        delete.Transaction = (SqliteTransaction)transaction;
+        delete.Transaction = transaction;
         delete.CommandText = "DELETE FROM inventory_transfer_line WHERE transfer_id=$id;";
         delete.Parameters.AddWithValue("$id", document.Id);
         await delete.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -100,7 +100,7 @@ ON CONFLICT(id) DO UPDATE SET
         foreach (var line in document.Lines.OrderBy(line => line.LineNumber))
         {
             await using var insert = connection.CreateCommand();
-            insert.Transaction = (SqliteTransaction)transaction;
+            insert.Transaction = transaction;
             insert.CommandText = """
 INSERT INTO inventory_transfer_line(
     id, transfer_id, line_number, product_id, product_name, article, unit, quantity)

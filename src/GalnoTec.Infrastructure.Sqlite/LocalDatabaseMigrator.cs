@@ -47,7 +47,7 @@ public sealed class LocalDatabaseMigrator
             // statement throws, none of the steps are kept and the recorded version stays behind
             // the real schema only in the sense that nothing was applied. Disposing the
             // transaction without a commit rolls it back.
-            await using var transaction = await connection
+            await using var transaction = (SqliteTransaction)await connection
                 .BeginTransactionAsync(cancellationToken)
                 .ConfigureAwait(false);
 
@@ -56,7 +56,7 @@ public sealed class LocalDatabaseMigrator
                 // Microsoft.Data.Sqlite requires every command on a connection with a pending
                 // transaction to name that transaction, otherwise execution throws. That is why
                 // each command below sets it.
-                setup.Transaction = (SqliteTransaction)transaction;
+                setup.Transaction = transaction;
                 // The version table is created in the same transaction, so a brand-new file stays
                 // empty if the run fails.
                 setup.CommandText = """
@@ -70,7 +70,7 @@ CREATE TABLE IF NOT EXISTS __schema_migrations (
             }
 
             await using var current = connection.CreateCommand();
-            current.Transaction = (SqliteTransaction)transaction;
+            current.Transaction = transaction;
             // COALESCE turns an empty version table into 0, so a new database runs every step
             // starting with step 1.
             current.CommandText =
@@ -98,7 +98,7 @@ CREATE TABLE IF NOT EXISTS __schema_migrations (
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // The first step creates the sync queues and most business tables together.
                     // Amounts and quantities are stored as TEXT, and flags are stored as 0/1
                     // INTEGER.
@@ -485,7 +485,7 @@ CREATE INDEX IF NOT EXISTS ix_inventory_transfer_status
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     // This step records its version with a plain INSERT, while later steps use
                     // INSERT OR IGNORE. The row is only inserted when the read version was below
                     // 1, so the table holds no row for version 1 at that point.
@@ -509,7 +509,7 @@ VALUES (1, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // The sync cache is keyed by (table_name, entity_id), so one cached entity per
                     // source table. A second write for the same entity must update the row rather
                     // than insert a new one.
@@ -532,7 +532,7 @@ CREATE INDEX IF NOT EXISTS ix_sync_entity_cache_updated
                     // INSERT OR IGNORE keeps the step from failing if the row for this version
                     // already exists.
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (2, $appliedAt);
@@ -552,7 +552,7 @@ VALUES (2, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // ux_stock_movement_source_line allows one movement per source document line
                     // and warehouse. A second posting of the same line conflicts with it instead
                     // of adding a second movement.
@@ -659,7 +659,7 @@ CREATE TABLE IF NOT EXISTS fiscal_obligation (
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (3, $appliedAt);
@@ -678,7 +678,7 @@ VALUES (3, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // ux_pos_shift_open is partial, so each device and cashier pair can have only
                     // one row with status 'OPEN', while closed shifts do not count. The comparison
                     // is case-sensitive, so the status has to be written exactly as 'OPEN'.
@@ -748,7 +748,7 @@ CREATE UNIQUE INDEX IF NOT EXISTS ux_pos_shift_open
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (4, $appliedAt);
@@ -767,7 +767,7 @@ VALUES (4, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // A NOT NULL column added by ALTER needs a default. Existing products get 0
                     // here.
                     migration.CommandText = """
@@ -778,7 +778,7 @@ ALTER TABLE product
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (5, $appliedAt);
@@ -797,7 +797,7 @@ VALUES (5, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // The two new indexes match case-insensitive name and category lookups, with
                     // the active filter as the leading column.
                     migration.CommandText = """
@@ -818,7 +818,7 @@ CREATE INDEX IF NOT EXISTS ix_product_active
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (6, $appliedAt);
@@ -837,7 +837,7 @@ VALUES (6, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // Old receipts get document_date copied from created_at, and revision lines
                     // that already have a counted quantity are marked as checked. For example, a
                     // line with counted_quantity '5' gets is_checked=1, and a line with NULL keeps
@@ -865,7 +865,7 @@ UPDATE revision_line SET is_checked=1 WHERE counted_quantity IS NOT NULL;
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (7, $appliedAt);
@@ -885,7 +885,7 @@ VALUES (7, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // Existing shifts get zero totals and counts, closed_offline=0 and sync_status
                     // 'pending', so they are treated as not yet synced.
                     migration.CommandText = """
@@ -982,7 +982,7 @@ CREATE INDEX IF NOT EXISTS ix_pos_payment_sale_method
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (8, $appliedAt);
@@ -1001,7 +1001,7 @@ VALUES (8, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // ux_product_barcode_primary allows at most one active primary barcode per
                     // product. Inactive or non-primary rows are not limited.
                     migration.CommandText = """
@@ -1026,7 +1026,7 @@ CREATE INDEX IF NOT EXISTS ix_product_barcode_product
                         .ConfigureAwait(false);
 
                     await using var productExists = connection.CreateCommand();
-                    productExists.Transaction = (SqliteTransaction)transaction;
+                    productExists.Transaction = transaction;
                     // The legacy import runs only when the product table is present. sqlite_master
                     // returns 1 or 0 for that.
                     productExists.CommandText = """
@@ -1039,7 +1039,7 @@ SELECT EXISTS(SELECT 1 FROM sqlite_master WHERE type='table' AND name='product')
                     if (exists == 1)
                     {
                         await using var importLegacy = connection.CreateCommand();
-                        importLegacy.Transaction = (SqliteTransaction)transaction;
+                        importLegacy.Transaction = transaction;
                         // Each product with a non-blank barcode becomes its primary, active
                         // barcode with package quantity 1. The normalized value is trimmed, has
                         // ordinary and non-breaking spaces removed and is upper-cased, so ' 46
@@ -1063,7 +1063,7 @@ WHERE trim(barcode)<>'';
                     }
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (9, $appliedAt);
@@ -1082,7 +1082,7 @@ VALUES (9, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // ux_pos_return_full_sale allows only one return per sale that is not
                     // 'cancelled'. Step 13 replaces it.
                     migration.CommandText = """
@@ -1146,7 +1146,7 @@ CREATE TABLE IF NOT EXISTS pos_refund (
                         .ConfigureAwait(false);
 
                     await using var saleLineExists = connection.CreateCommand();
-                    saleLineExists.Transaction = (SqliteTransaction)transaction;
+                    saleLineExists.Transaction = transaction;
                     // The result is 0 when pos_sale_line is absent, 2 when it already has
                     // fiscal_posting_part_id, and 1 when the column still has to be added.
                     saleLineExists.CommandText = """
@@ -1171,7 +1171,7 @@ SELECT
                     if (saleLineState == 1)
                     {
                         await using var importLegacy = connection.CreateCommand();
-                        importLegacy.Transaction = (SqliteTransaction)transaction;
+                        importLegacy.Transaction = transaction;
                         importLegacy.CommandText = """
 ALTER TABLE pos_sale_line ADD COLUMN fiscal_posting_part_id INTEGER;
 """;
@@ -1180,7 +1180,7 @@ ALTER TABLE pos_sale_line ADD COLUMN fiscal_posting_part_id INTEGER;
                     }
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (10, $appliedAt);
@@ -1199,7 +1199,7 @@ VALUES (10, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // The partial unique index allows only one intent per fingerprint in any of
                     // the listed in-progress states. Intents in other states do not block a new
                     // intent with the same fingerprint, and a new state name is only covered if it
@@ -1255,7 +1255,7 @@ CREATE INDEX IF NOT EXISTS ix_pos_terminal_attempt_recovery
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (11, $appliedAt);
@@ -1274,7 +1274,7 @@ VALUES (11, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     migration.CommandText = """
 CREATE TABLE IF NOT EXISTS inventory_transfer (
     id TEXT PRIMARY KEY,
@@ -1310,7 +1310,7 @@ CREATE INDEX IF NOT EXISTS ix_inventory_transfer_status
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (12, $appliedAt);
@@ -1329,7 +1329,7 @@ VALUES (12, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // Existing returns default to full_return=1, so they keep counting against the
                     // new limit. The old index is dropped before the new one is created, because
                     // otherwise both limits would apply.
@@ -1346,7 +1346,7 @@ CREATE INDEX IF NOT EXISTS ix_pos_return_sale_status
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (13, $appliedAt);
@@ -1363,7 +1363,7 @@ VALUES (13, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // This command only checks that stock_movement exists before rebuilding its
                     // index.
                     migration.CommandText = """
@@ -1378,7 +1378,7 @@ SELECT EXISTS(
                     if (tableExists == 1)
                     {
                         await using var rebuild = connection.CreateCommand();
-                        rebuild.Transaction = (SqliteTransaction)transaction;
+                        rebuild.Transaction = transaction;
                         // The index is dropped and created again without IF NOT EXISTS. If
                         // existing movements already repeat the same key, the CREATE fails and the
                         // whole run is rolled back.
@@ -1396,7 +1396,7 @@ CREATE UNIQUE INDEX ux_stock_movement_source_line
                     }
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (14, $appliedAt);
@@ -1416,7 +1416,7 @@ VALUES (14, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // New partners default to resident, country 'KZ', no roles, not a VAT payer
                     // and sync_version 1. deleted_at marks a soft delete.
                     migration.CommandText = """
@@ -1470,7 +1470,7 @@ CREATE INDEX IF NOT EXISTS ix_counterparty_org_roles
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (15, $appliedAt);
@@ -1488,7 +1488,7 @@ VALUES (15, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     migration.CommandText = """
 ALTER TABLE sales_document ADD COLUMN counterparty_snapshot TEXT;
 ALTER TABLE sales_document ADD COLUMN organization_snapshot TEXT;
@@ -1499,7 +1499,7 @@ ALTER TABLE receipt_document ADD COLUMN organization_snapshot TEXT;
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (16, $appliedAt);
@@ -1517,7 +1517,7 @@ VALUES (16, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     migration.CommandText = """
 ALTER TABLE sales_document
 ADD COLUMN price_type TEXT NOT NULL DEFAULT 'retail';
@@ -1526,7 +1526,7 @@ ADD COLUMN price_type TEXT NOT NULL DEFAULT 'retail';
                         .ConfigureAwait(false);
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (17, $appliedAt);
@@ -1545,7 +1545,7 @@ VALUES (17, $appliedAt);
             {
                 await using (var migration = connection.CreateCommand())
                 {
-                    migration.Transaction = (SqliteTransaction)transaction;
+                    migration.Transaction = transaction;
                     // The backfill takes only the newest cached row per warehouse and product, by
                     // updated_at DESC, among rows that have warehouseId, productId and price. A
                     // deleted cache row yields is_active=0, and a missing isActive counts as 1.
@@ -1690,7 +1690,7 @@ CREATE INDEX IF NOT EXISTS ix_sync_cache_barcode
                     foreach (var sql in PerformanceIndexesSchemaV18.OptionalIndexSql)
                     {
                         await using var optional = connection.CreateCommand();
-                        optional.Transaction = (SqliteTransaction)transaction;
+                        optional.Transaction = transaction;
                         optional.CommandText = sql;
                         // Only SQLITE_ERROR (code 1) with a 'no such table' or 'no such column'
                         // message is swallowed. A failed statement in SQLite does not end the
@@ -1716,7 +1716,7 @@ CREATE INDEX IF NOT EXISTS ix_sync_cache_barcode
                     }
 
                     await using var record = connection.CreateCommand();
-                    record.Transaction = (SqliteTransaction)transaction;
+                    record.Transaction = transaction;
                     record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (18, $appliedAt);
@@ -1737,7 +1737,7 @@ VALUES (18, $appliedAt);
                 foreach (var sql in MarkingCategorySchemaV19.Statements)
                 {
                     await using var command = connection.CreateCommand();
-                    command.Transaction = (SqliteTransaction)transaction;
+                    command.Transaction = transaction;
                     command.CommandText = sql;
                     // Besides 'no such table', 'duplicate column name' is tolerated, so an ALTER
                     // whose column is already present counts as applied. Any other failure aborts
@@ -1763,7 +1763,7 @@ VALUES (18, $appliedAt);
                 }
 
                 await using var record = connection.CreateCommand();
-                record.Transaction = (SqliteTransaction)transaction;
+                record.Transaction = transaction;
                 record.CommandText = """
 INSERT OR IGNORE INTO __schema_migrations(version, applied_at)
 VALUES (19, $appliedAt);

@@ -20,10 +20,10 @@ public sealed class SaleDraftRepository
         // Header upsert, line deletion, product upserts and line inserts all share this
         // transaction, so a failure or cancellation before commit leaves the stored draft
         // unchanged.
-        await using var transaction = await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         var now = SqliteValues.Time(DateTimeOffset.UtcNow);
         await using var headerCommand = connection.CreateCommand();
-        headerCommand.Transaction = (SqliteTransaction)transaction;
+        headerCommand.Transaction = transaction;
         // On conflict only updated_at changes, so created_at keeps the time of the first save.
         headerCommand.CommandText = """
             INSERT INTO sale_draft(id, created_at, updated_at) VALUES ($id, $now, $now)
@@ -36,7 +36,7 @@ public sealed class SaleDraftRepository
         // Existing lines are removed and rewritten from the list, so a save replaces the stored
         // lines rather than merging with them.
         await using var deleteCommand = connection.CreateCommand();
-        deleteCommand.Transaction = (SqliteTransaction)transaction;
+        deleteCommand.Transaction = transaction;
         deleteCommand.CommandText = "DELETE FROM sale_draft_line WHERE draft_id = $id;";
         deleteCommand.Parameters.AddWithValue("$id", draft.Id.ToString("D"));
         await deleteCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -48,9 +48,9 @@ public sealed class SaleDraftRepository
             var line = draft.Lines[index];
             // The product row is written before the line that refers to it, inside the same
             // transaction.
-            await ProductRepository.UpsertAsync(connection, (SqliteTransaction)transaction, line.Product, cancellationToken).ConfigureAwait(false);
+            await ProductRepository.UpsertAsync(connection, transaction, line.Product, cancellationToken).ConfigureAwait(false);
             await using var lineCommand = connection.CreateCommand();
-            lineCommand.Transaction = (SqliteTransaction)transaction;
+            lineCommand.Transaction = transaction;
             lineCommand.CommandText = """
                 INSERT INTO sale_draft_line(draft_id, product_id, line_number, quantity, discount_percent)
                 VALUES ($draftId, $productId, $lineNumber, $quantity, $discount);

@@ -195,7 +195,7 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
         CancellationToken cancellationToken = default)
     {
         await using var connection = await factory.OpenAsync(cancellationToken).ConfigureAwait(false);
-        await using var transaction = await connection.BeginTransactionAsync(cancellationToken)
+        await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken)
             .ConfigureAwait(false);
 
         foreach (var (table, records) in data)
@@ -204,7 +204,7 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
             {
                 await UpsertCacheAsync(
                         connection,
-                        (SqliteTransaction)transaction,
+                        transaction,
                         table,
                         record,
                         deleted: false,
@@ -219,14 +219,14 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
                     // change. The raw record is still cached above.
                     if (!await HasPendingProductMutationAsync(
                                 connection,
-                                (SqliteTransaction)transaction,
+                                transaction,
                                 product.Id,
                                 cancellationToken)
                             .ConfigureAwait(false))
                     {
                         await ProductRepository.UpsertAsync(
                                 connection,
-                                (SqliteTransaction)transaction,
+                                transaction,
                                 product,
                                 cancellationToken)
                             .ConfigureAwait(false);
@@ -236,7 +236,7 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
                 {
                     await UpsertWarehouseStockAsync(
                             connection,
-                            (SqliteTransaction)transaction,
+                            transaction,
                             record,
                             cancellationToken)
                         .ConfigureAwait(false);
@@ -245,7 +245,7 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
                 {
                     await ProductBarcodeRepository.UpsertFromSyncAsync(
                             connection,
-                            (SqliteTransaction)transaction,
+                            transaction,
                             record,
                             deleted: false,
                             cancellationToken)
@@ -264,7 +264,7 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
         {
             await SyncDocumentMaterializer.ApplyAsync(
                     connection,
-                    (SqliteTransaction)transaction,
+                    transaction,
                     table,
                     record,
                     deleted: false,
@@ -280,7 +280,7 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
         CancellationToken cancellationToken = default)
     {
         await using var connection = await factory.OpenAsync(cancellationToken).ConfigureAwait(false);
-        await using var transaction = await connection.BeginTransactionAsync(cancellationToken)
+        await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken)
             .ConfigureAwait(false);
 
         // Only the last change of each entity in the batch is applied, so a delete followed by a
@@ -297,7 +297,7 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
 
             await UpsertCacheAsync(
                     connection,
-                    (SqliteTransaction)transaction,
+                    transaction,
                     change.Table,
                     change.Data,
                     deleted,
@@ -310,14 +310,14 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
             {
                 if (!await HasPendingProductMutationAsync(
                             connection,
-                            (SqliteTransaction)transaction,
+                            transaction,
                             product.Id,
                             cancellationToken)
                         .ConfigureAwait(false))
                 {
                     await ProductRepository.UpsertAsync(
                             connection,
-                            (SqliteTransaction)transaction,
+                            transaction,
                             product,
                             cancellationToken)
                         .ConfigureAwait(false);
@@ -331,14 +331,14 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
                 // row stays for those edits.
                 if (!await HasPendingProductMutationAsync(
                             connection,
-                            (SqliteTransaction)transaction,
+                            transaction,
                             deletedProductId,
                             cancellationToken)
                         .ConfigureAwait(false))
                 {
                     await ProductRepository.DeleteAsync(
                             connection,
-                            (SqliteTransaction)transaction,
+                            transaction,
                             deletedProductId,
                             cancellationToken)
                         .ConfigureAwait(false);
@@ -348,7 +348,7 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
             {
                 await UpsertWarehouseStockAsync(
                         connection,
-                        (SqliteTransaction)transaction,
+                        transaction,
                         change.Data,
                         cancellationToken)
                     .ConfigureAwait(false);
@@ -357,7 +357,7 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
             {
                 await DeleteWarehouseStockAsync(
                         connection,
-                        (SqliteTransaction)transaction,
+                        transaction,
                         GetString(change.Data, "id"),
                         cancellationToken)
                     .ConfigureAwait(false);
@@ -366,7 +366,7 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
             {
                 await ProductBarcodeRepository.UpsertFromSyncAsync(
                         connection,
-                        (SqliteTransaction)transaction,
+                        transaction,
                         change.Data,
                         deleted,
                         cancellationToken)
@@ -377,7 +377,7 @@ public sealed class SqliteSyncDataSink : ISyncDataSink
             // order as the priority sort.
             await SyncDocumentMaterializer.ApplyAsync(
                     connection,
-                    (SqliteTransaction)transaction,
+                    transaction,
                     change.Table,
                     change.Data,
                     deleted,
