@@ -180,18 +180,18 @@ ORDER BY l.line_number;
         while (await reader.ReadAsync(token).ConfigureAwait(false))
         {
             var quantity = Decimal(reader.GetValue(4));
-            var sale = Decimal(reader.GetValue(5));
+            var price = Decimal(reader.GetValue(5));
             var amount = Decimal(reader.GetValue(6));
             var rate = Decimal(reader.GetValue(7));
             // With zero quantity the stored price is used to avoid dividing by zero; otherwise the
             // unit price is the line amount over quantity, e.g. 100/3 = 33.3333.
-            var unitPurchase = quantity == 0 ? sale : decimal.Round(amount / quantity, 4, MidpointRounding.AwayFromZero);
+            var unitPrice = quantity == 0 ? price : decimal.Round(amount / quantity, 4, MidpointRounding.AwayFromZero);
             // Included tax is taken out of a tax-inclusive amount: 1120 at rate 12 gives
             // 1120*12/112 = 120.00. A zero or negative rate gives no tax.
             var tax = rate <= 0 ? 0 : decimal.Round(amount * rate / (100 + rate), 2, MidpointRounding.AwayFromZero);
             result.Add(new ExpenseInvoiceZ2Line(
                 reader.GetInt32(0), reader.GetString(1), reader.GetString(2), reader.GetString(3),
-                quantity, quantity, unitPurchase, amount, rate, tax));
+                quantity, quantity, unitPrice, amount, rate, tax));
         }
         return result;
     }

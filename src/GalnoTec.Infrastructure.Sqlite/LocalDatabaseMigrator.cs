@@ -1170,12 +1170,12 @@ SELECT
                     // here.
                     if (saleLineState == 1)
                     {
-                        await using var importLegacy = connection.CreateCommand();
-                        importLegacy.Transaction = transaction;
-                        importLegacy.CommandText = """
+                        await using var addColumn = connection.CreateCommand();
+                        addColumn.Transaction = transaction;
+                        addColumn.CommandText = """
 ALTER TABLE pos_sale_line ADD COLUMN fiscal_posting_part_id INTEGER;
 """;
-                        await importLegacy.ExecuteNonQueryAsync(cancellationToken)
+                        await addColumn.ExecuteNonQueryAsync(cancellationToken)
                             .ConfigureAwait(false);
                     }
 
