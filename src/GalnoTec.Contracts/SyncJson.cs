@@ -28,10 +28,10 @@ public enum SyncOperationKind
 }
 
 /// <summary>
-/// Transitional compatibility alias for the old spike smoke-check terminology.
+/// The former name of the operation kinds, kept for source compatibility.
 /// The public v1 envelopes use <see cref="SyncOperationKind"/>.
 /// </summary>
-[Obsolete("Use SyncOperationKind. Kept for source compatibility with the bootstrap smoke checks.")]
+[Obsolete("Use SyncOperationKind. Kept for source compatibility.")]
 public enum SyncAction
 {
     Create,
